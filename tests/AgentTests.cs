@@ -34,6 +34,7 @@ namespace MCPSpider.Tests
         public void AgentChangesBusyTheSpiderWhileTypedOnesAndItsOwnCommandDoNot()
         {
             Start();
+            Pump(0.3);
             Type("Point 1,1,0\n");
             RhinoApp.RunScript(RhinoApp.GetLine(), false);
             Pump(0.3);
