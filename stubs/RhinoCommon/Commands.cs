@@ -40,12 +40,7 @@ namespace Rhino.PlugIns
             _settingsFile = settingsFile;
             Settings.Read(settingsFile);
             string error = null;
-            LoadReturnCode code = OnLoad(ref error);
-            if (error != null)
-            {
-                RhinoApp.WriteLine(error);
-            }
-            return code;
+            return OnLoad(ref error);
         }
 
         /// <summary>
