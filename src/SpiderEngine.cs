@@ -490,7 +490,6 @@ namespace MCPSpider
             PrevTick = LastTick;
             LastTick = t;
 
-            TrackUser(t);
             if (t >= NextMcpCheck)
             {
                 bool prev = McpOk;
@@ -559,6 +558,10 @@ namespace MCPSpider
                 CmdName = null;
                 LastNewId = Guid.Empty;
             }
+
+            // The mouse is read after the checks above, so a move seen at this tick counts from the
+            // next one and cannot cancel the agent work of a blocked UI thread.
+            TrackUser(t);
 
             // ---- viewport ----
             RhinoView view = ActiveView();

@@ -77,6 +77,24 @@ namespace MCPSpider.Tests
             RhinoApp.InvokeOnUiThread(new Action(() => Thread.Sleep(400)));
             Pump(0.1);
             Assert.Equal("working...", BubbleText());
+
+            // The cursor moving over the window while the agent blocks the loop is not the user's.
+            RhinoApp.InvokeOnUiThread(new Action(() =>
+            {
+                RhinoApp.RunScript("Point 100,50,0", false);
+                Mouse.Position = new PointF(30, 30);
+                Thread.Sleep(400);
+            }));
+            Pump(0.1);
+            Assert.Equal("&gt; Point  +1 obj", BubbleText());
+            Pump(0.3);
+            RhinoApp.InvokeOnUiThread(new Action(() =>
+            {
+                Mouse.Position = new PointF(40, 40);
+                Thread.Sleep(400);
+            }));
+            Pump(0.1);
+            Assert.Equal("working...", BubbleText());
         }
 
         [Fact]
