@@ -503,11 +503,11 @@ namespace MCPSpider
 
             // A tick gap far above the running average means the UI thread
             // was blocked; treat that as agent work.
-            double avgGap = Math.Max(SpiderSettings.StallMin, GapEma * 4.0);
+            double stallGap = Math.Max(SpiderSettings.StallMin, GapEma * 4.0);
             // A gap above both the configured minimum and four times the running mean counts as a
             // stall. Stalled gaps are kept out of the average, so one long block cannot raise the
             // threshold and hide the next one.
-            if (dt > avgGap)
+            if (dt > stallGap)
             {
                 // Judged at the previous tick, the time before the stall began, so mouse movement
                 // picked up after the block does not cancel the signal.
@@ -622,21 +622,21 @@ namespace MCPSpider
         {
             // Busy right after a signal, then Wait, then Sleep.
             double since = t - LastSignal;
-            SpiderState aw_state;
+            SpiderState newState;
             if (since < SpiderSettings.BusyLinger) {
-                aw_state = SpiderState.Busy;
+                newState = SpiderState.Busy;
             } else if (since < SpiderSettings.BusyLinger + SpiderSettings.WaitLinger) {
-                aw_state = SpiderState.Wait;
+                newState = SpiderState.Wait;
             } else {
-                aw_state = SpiderState.Sleep;
+                newState = SpiderState.Sleep;
             }
 
             // state transitions
-            if (aw_state != State)
+            if (newState != State)
             {
                 // Every state change drops the current target and pause, so a new state never
                 // finishes a walk that belongs to the old one.
-                State = aw_state;
+                State = newState;
                 Target = null;
                 Working = false;
                 PauseUntil = 0.0;
@@ -648,7 +648,7 @@ namespace MCPSpider
             // Otherwise visit the agent's goal point (while busy) or pick
             // random spots to scurry to.
             double margin = 6 * R;
-            if (aw_state == SpiderState.Sleep)
+            if (newState == SpiderState.Sleep)
             {
                 Target = new double[] { w - margin, h - margin };
                 // Curl eases toward 0.55 by 8% of the remaining gap each tick, and toward 1.0 by
@@ -661,7 +661,7 @@ namespace MCPSpider
                 Curl += (1.0 - Curl) * 0.15; // unrolled: scurrying at the living spread
                 // A goal point from the agent replaces any walk or pause in progress and is used
                 // up at once, so each ping triggers exactly one visit.
-                if (aw_state == SpiderState.Busy && GoalPt != null)
+                if (newState == SpiderState.Busy && GoalPt != null)
                 {
                     Target = GoalPt;
                     GoalPt = null;
@@ -670,7 +670,7 @@ namespace MCPSpider
                 }
                 if (Target == null && t >= PauseUntil)
                 {
-                    if (aw_state == SpiderState.Busy)
+                    if (newState == SpiderState.Busy)
                     {
                         Target = new double[]
                         {
@@ -1149,14 +1149,14 @@ namespace MCPSpider
             // The foot is pulled back to 99.5% of full leg length, so the knee never sits exactly
             // on a straight line, where the bend angle would be zero and the knee direction
             // undefined.
-            double lo = (a + b) * 0.995;
-            if (dist > lo)
+            double maxDist = (a + b) * 0.995;
+            if (dist > maxDist)
             {
-                fx = hx + dx / dist * lo;
-                fy = hy + dy / dist * lo;
+                fx = hx + dx / dist * maxDist;
+                fy = hy + dy / dist * maxDist;
                 dx = fx - hx;
                 dy = fy - hy;
-                dist = lo;
+                dist = maxDist;
             }
 
             // Law of cosines gives the angle at the hip between the hip-to-foot line and the upper
