@@ -27,7 +27,7 @@ namespace MCPSpider
         // Leg layout, front to back:
         //   Ha: hip angle off the body axis (deg)
         //   Fa: foot direction (deg)  Reach: in R
-        private static readonly double[,] Gait = new double[,]
+        private static readonly double[,] LegLayout = new double[,]
         {
             { 38, 40, 4.4 },  // 0 front
             { 66, 74, 4.1 },  // 1 middle-front
@@ -119,9 +119,9 @@ namespace MCPSpider
                     // Alternates groups along each side and flips them between sides, so legs 0
                     // and 2 on the left move with legs 1 and 3 on the right.
                     leg.Group = (k + (s < 0 ? 0 : 1)) % 2;
-                    leg.Ha = Gait[k, 0] * Math.PI / 180.0;
-                    leg.Fa = Gait[k, 1] * Math.PI / 180.0;
-                    leg.Reach = Gait[k, 2];
+                    leg.Ha = LegLayout[k, 0] * Math.PI / 180.0;
+                    leg.Fa = LegLayout[k, 1] * Math.PI / 180.0;
+                    leg.Reach = LegLayout[k, 2];
                     RestWorld(leg, out leg.FootX, out leg.FootY);
                     Legs.Add(leg);
                 }
@@ -354,7 +354,7 @@ namespace MCPSpider
 
         // user activity = the mouse cursor moved, or a button is down,
         // while the cursor is over the Rhino main window.
-        private int[] Mouse;
+        private int[] LastMouse;
 
         private void TrackUser(double t)
         {
@@ -381,7 +381,7 @@ namespace MCPSpider
                 {
                     // The sum of the absolute x and y moves is a Manhattan distance, so any pixel
                     // of motion counts. A held button counts even when the cursor is still.
-                    if (Mouse != null && Math.Abs(cur[0] - Mouse[0]) + Math.Abs(cur[1] - Mouse[1]) > 0 ||
+                    if (LastMouse != null && Math.Abs(cur[0] - LastMouse[0]) + Math.Abs(cur[1] - LastMouse[1]) > 0 ||
                         Eto.Forms.Mouse.Buttons != MouseButtons.None)
                     {
                         LastInput = t;
@@ -389,7 +389,7 @@ namespace MCPSpider
                 }
                 // Stored even when the cursor is outside the window, so coming back in is compared
                 // to where it left rather than to a stale spot.
-                Mouse = cur;
+                LastMouse = cur;
             }
             catch
             {
