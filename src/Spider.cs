@@ -38,7 +38,7 @@ namespace MCPSpider
 
         public static void Ping(string text, Point3d worldPoint)
         {
-            if (_engine != null) _engine.Ping(text, (Point3d?)worldPoint);
+            if (_engine != null) _engine.Ping(text, worldPoint);
         }
 
         internal static void ApplySettings()

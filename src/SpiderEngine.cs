@@ -1094,8 +1094,8 @@ namespace MCPSpider
             try
             {
                 Rectangle b = d.Measure2dText(text, new Point2d(x, y), true, 0.0, 12, "Segoe UI");
-                w = Math.Abs((double)b.Width);
-                h = Math.Abs((double)b.Height);
+                w = Math.Abs(b.Width);
+                h = Math.Abs(b.Height);
                 // A measured size below one pixel is treated as a failed measurement and replaced
                 // by about 7 px per character.
                 if (w < 1.0 || h < 1.0)
