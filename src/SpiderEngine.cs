@@ -720,7 +720,7 @@ namespace MCPSpider
                     else
                     {
                         // Arriving at the corner only counts as settled once the legs are tucked.
-                        // Otherwise the check at 714 repeats it on later ticks until Curl has
+                        // Otherwise the Sleep check below repeats it on later ticks until Curl has
                         // converged.
                         Settled = Math.Abs(Curl - 0.55) < 0.02;
                     }
