@@ -864,9 +864,9 @@ namespace MCPSpider
             if (g < 0)
             {
                 var worst = desire[0];
-                foreach (var wnt in desire)
-                    if (wnt.Item1 > worst.Item1)
-                        worst = wnt;
+                foreach (var want in desire)
+                    if (want.Item1 > worst.Item1)
+                        worst = want;
 
                 g = worst.Item2.Group;
             }
@@ -874,9 +874,9 @@ namespace MCPSpider
             // Step time falls as speed rises and is clamped to 55–160 ms. Example: R = 7 at 100
             // px/s gives 0.063 s.
             double dur = Clamp(0.9 * R / Math.Max(spd, 1.0), 0.055, 0.16);
-            foreach (Tuple<double, Leg, double, double> wnt in desire)
+            foreach (Tuple<double, Leg, double, double> want in desire)
             {
-                Leg leg = wnt.Item2;
+                Leg leg = want.Item2;
                 if (leg.Group != g)
                     continue;
 
@@ -887,8 +887,8 @@ namespace MCPSpider
                 leg.SrcY = leg.FootY;
                 // The target leads by 80% of the body's travel during the step, so the foot does
                 // not land already behind.
-                leg.DstX = wnt.Item3 + Vx * dur * 0.8;
-                leg.DstY = wnt.Item4 + Vy * dur * 0.8;
+                leg.DstX = want.Item3 + Vx * dur * 0.8;
+                leg.DstY = want.Item4 + Vy * dur * 0.8;
             }
         }
 
